@@ -1,0 +1,13 @@
+using System.Text.Encodings.Web;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace HikariDenwaSimulator;
+
+public sealed class AdditionalNumberEntry
+{
+    /// <summary>
+    /// Starts as an empty string, so an entry is never null until something assigns it.
+    /// </summary>
+    public string Value { get; set; } = "";
+}
