@@ -24,7 +24,6 @@ public sealed record FirewallInspection(
     bool CategoryAssumed, // カテゴリが確かに分かっていたなら false
     string? Error = null);
 
-public enum FirewallVerdict { Allowed, Blocked, NoRule, Unknown }
 
 public static class FirewallInspector
 {
