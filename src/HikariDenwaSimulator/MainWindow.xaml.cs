@@ -14,9 +14,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using HikariDenwa.Core.Network;
 using HikariDenwa.Shared.Firewall;
-using HikariDenwa.Core.Protocol;
 using HikariDenwa.Core.Theme;
-using HikariDenwa.Core.Tracing;
 using Microsoft.Win32;
 using SIPSorcery.SIP;
 

@@ -9,10 +9,10 @@ namespace HikariDenwaSimulator;
 /// </summary>
 public sealed record ToolReportEnvelope(
     [property: JsonPropertyName("tool")] string Tool,
-    [property: JsonPropertyName("case_id")] string CaseId,
-    [property: JsonPropertyName("timestamp")] string Timestamp,
+    [property: JsonPropertyName("case_id")] string CaseName,
+    [property: JsonPropertyName("timestamp")] string CreatedAt,
     [property: JsonPropertyName("summary")] string Summary,
-    [property: JsonPropertyName("detail_file")] string DetailFile);
+    [property: JsonPropertyName("detail_file")] string ReportFile);
 
 internal sealed class NetworkOperationCoordinator
 {

@@ -16,7 +16,7 @@ public sealed class RtpAudioBridge : IAudioSource, IAudioSink
     /// as both source and sink.
     /// </summary>
     private static readonly AudioFormat PcmuFormat = new(
-        AudioCodecsEnum.GSM,
+        AudioCodecsEnum.PCMU,
         0,
         8000,
         1);

@@ -150,11 +150,11 @@ public sealed class T30AudioBridge : IAudioSource, IAudioSink, IDisposable
     }
 
     public T30AudioBridge(string tiffPath, string localIdent)
-        : this(tiffPath, localIdent, receive: false)
+        : this(tiffPath, localIdent, faxReceive: false)
     {
     }
 
-    public T30AudioBridge(string tiffPath, string localIdent, bool receive)
+    public T30AudioBridge(string tiffPath, string localIdent, bool faxReceive)
     {
         // The delegates are stored before they are registered, so the same instances stay alive as
         // long as the native handle.
@@ -164,14 +164,14 @@ public sealed class T30AudioBridge : IAudioSource, IAudioSink, IDisposable
         _phaseDCallback = HandlePhaseD;
         _localSpeaker.SetAudioSinkFormat(PcmuFormat);
 
-        _handle = receive
+        _handle = faxReceive
             ? FaxSendNative.faxsend_create_receiver(tiffPath, localIdent)
             : FaxSendNative.faxsend_create(tiffPath, localIdent);
         // If creation fails nothing is registered, and there is no handle to free.
         if (_handle == IntPtr.Zero)
         {
             throw new InvalidOperationException(
-                (receive ? "faxsend_create_receiver" : "faxsend_create") +
+                (faxReceive ? "faxsend_create_receiver" : "faxsend_create") +
                 " failed for '" + tiffPath + "'.");
         }
 
