@@ -42,8 +42,8 @@ public sealed class StartConditionTests
     private static NicState Nic(string name, params string[] addresses) => new()
     {
         Name = name,
-        Ipv4Addresses = addresses.Where(a => !a.Contains(':')).Select(a => new NicAddress { Address = a }).ToList(),
-        Ipv6Addresses = addresses.Where(a => a.Contains(':')).Select(a => new NicAddress { Address = a }).ToList(),
+        Ipv4Addresses = addresses.Where(a => !a.Contains(':')).Select(a => new NicAddress(a)).ToList(),
+        Ipv6Addresses = addresses.Where(a => a.Contains(':')).Select(a => new NicAddress(a)).ToList(),
     };
 
     [Theory]
