@@ -229,7 +229,7 @@ public class VoIPMediaSession
     {
         if (_started || _closed != 0) return;
         _started = true;
-        _ = ReceiveAsync();
+        new Thread(Receive) { IsBackground = true, Name = "RTP " + LocalPort }.Start();
         if (_source is not null) await _source.StartAudio();
         if (_sink is not null) await _sink.StartAudioSink();
         OnStarted?.Invoke();
@@ -268,22 +268,22 @@ public class VoIPMediaSession
         catch (Exception ex) when (ex is SocketException or ObjectDisposedException) { }
     }
 
-    private async Task ReceiveAsync()
+    private void Receive()
     {
         while (_closed == 0)
         {
-            UdpReceiveResult received;
-            try { received = await _socket.ReceiveAsync(); }
-            catch (SocketException) { continue; }
-            catch (ObjectDisposedException) { return; }
-            var p = received.Buffer;
+            var from = new IPEndPoint(IPAddress.Any, 0);
+            byte[] p;
+            try { p = _socket.Receive(ref from); }
+            catch (SocketException ex) when (ex.SocketErrorCode == SocketError.ConnectionReset) { continue; }
+            catch (Exception) { return; }
             if (p.Length < 12 || p[0] >> 6 != 2) continue;
             var offset = 12 + 4 * (p[0] & 0x0F);
             if ((p[0] & 0x10) != 0 && p.Length >= offset + 4) offset += 4 + 4 * BinaryPrimitives.ReadUInt16BigEndian(p.AsSpan(offset + 2));
             var end = (p[0] & 0x20) != 0 ? p.Length - p[^1] : p.Length;
             var payloadType = p[1] & 0x7F;
             if (offset > end || payloadType == _eventPayloadType) continue;
-            _sink?.GotAudioRtp(received.RemoteEndPoint, BinaryPrimitives.ReadUInt32BigEndian(p.AsSpan(8)),
+            _sink?.GotAudioRtp(from, BinaryPrimitives.ReadUInt32BigEndian(p.AsSpan(8)),
                 BinaryPrimitives.ReadUInt16BigEndian(p.AsSpan(2)), BinaryPrimitives.ReadUInt32BigEndian(p.AsSpan(4)),
                 payloadType, (p[1] & 0x80) != 0, p[offset..end]);
         }

@@ -51,7 +51,8 @@ public class SIPTransport
     public void AddSIPChannel(SIPUDPChannel channel)
     {
         lock (_channels) _channels.Add(channel);
-        _ = ReceiveAsync(channel);
+        // A thread of its own, so handlers that wait never hold up SIP on other transports.
+        new Thread(() => Receive(channel)) { IsBackground = true, Name = "SIP " + channel.LocalEndPoint }.Start();
     }
 
     public void RemoveSIPChannel(SIPUDPChannel channel)
@@ -92,7 +93,8 @@ public class SIPTransport
         var data = response.ToBytes();
         var key = response.Header.Branch + " " + response.Header.CSeqMethod;
         if (_serverTransactions.ContainsKey(key)) _serverTransactions[key] = (data, to);
-        return channel.Socket.SendAsync(data, data.Length, to);
+        SendRaw(data, to);
+        return Task.CompletedTask;
     }
 
     /// <summary>Writes a request to its RemoteEndPoint and returns the bytes sent, for retransmission.</summary>
@@ -118,22 +120,23 @@ public class SIPTransport
         return new SIPURI { Host = sentBy }.ToEndPoint();
     }
 
-    private async Task ReceiveAsync(SIPUDPChannel channel)
+    private void Receive(SIPUDPChannel channel)
     {
         while (true)
         {
-            UdpReceiveResult received;
-            try { received = await channel.Socket.ReceiveAsync(); }
-            catch (SocketException) { continue; }
-            catch (ObjectDisposedException) { return; }
+            var from = new IPEndPoint(IPAddress.Any, 0);
+            byte[] data;
+            try { data = channel.Socket.Receive(ref from); }
+            catch (SocketException ex) when (ex.SocketErrorCode == SocketError.ConnectionReset) { continue; }
+            catch (Exception) { return; }
             lock (_channels) if (!_channels.Contains(channel)) return;
             try
             {
-                var message = SIPMessage.Parse(received.Buffer);
+                var message = SIPMessage.Parse(data);
                 if (message is null) continue;
-                message.RemoteEndPoint = received.RemoteEndPoint;
+                message.RemoteEndPoint = from;
                 if (message is SIPResponse response) OnResponse(response);
-                else await OnRequestAsync(channel, (SIPRequest)message);
+                else OnRequest(channel, (SIPRequest)message);
             }
             catch (Exception)
             {
@@ -148,7 +151,7 @@ public class SIPTransport
             handler(response);
     }
 
-    private async Task OnRequestAsync(SIPUDPChannel channel, SIPRequest request)
+    private void OnRequest(SIPUDPChannel channel, SIPRequest request)
     {
         var h = request.Header;
         if (request.Method != SIPMethodsEnum.ACK)
@@ -164,8 +167,7 @@ public class SIPTransport
             _ = Task.Delay(TransactionLifetimeMilliseconds).ContinueWith(_ => _serverTransactions.TryRemove(key, out var _));
         }
 
-        if (SIPTransportRequestReceived is { } received)
-            await received(new SIPEndPoint(channel.LocalEndPoint), new SIPEndPoint(request.RemoteEndPoint!), request);
+        SIPTransportRequestReceived?.Invoke(new SIPEndPoint(channel.LocalEndPoint), new SIPEndPoint(request.RemoteEndPoint!), request);
 
         SIPUserAgent? agent = null;
         if (!string.IsNullOrEmpty(h.To?.ToTag)) Dialogs.TryGetValue(h.CallId + " " + h.To.ToTag, out agent);
@@ -184,6 +186,6 @@ public class SIPTransport
 
         if (agent is not null) agent.OnRequest(request);
         else if (request.Method is SIPMethodsEnum.BYE or SIPMethodsEnum.CANCEL or SIPMethodsEnum.INVITE)
-            await SendResponseAsync(SIPResponse.GetResponse(request, SIPResponseStatusCodesEnum.CallLegTransactionDoesNotExist, null));
+            SendResponseAsync(SIPResponse.GetResponse(request, SIPResponseStatusCodesEnum.CallLegTransactionDoesNotExist, null));
     }
 }

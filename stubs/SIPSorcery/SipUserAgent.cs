@@ -111,7 +111,7 @@ public class SIPUserAgent
     internal void SendFinal(SIPServerUserAgent uas, SIPResponseStatusCodesEnum status, string? reason)
     {
         Finish(uas);
-        _transport.SendResponseAsync(Response(uas, status, reason)).Wait();
+        _transport.SendResponseAsync(Response(uas, status, reason));
         _transport.Dialogs.TryRemove(uas.CallRequest.Header.CallId + " " + uas.ClientTransaction.LocalTag, out _);
     }
 
@@ -125,7 +125,7 @@ public class SIPUserAgent
     /// <summary>CANCEL of an accepted INVITE: 200 to the CANCEL, 487 to the INVITE if it has no final response yet.</summary>
     internal void OnCancel(SIPServerUserAgent uas, SIPRequest cancel)
     {
-        _transport.SendResponseAsync(SIPResponse.GetResponse(cancel, SIPResponseStatusCodesEnum.Ok, null)).Wait();
+        _transport.SendResponseAsync(SIPResponse.GetResponse(cancel, SIPResponseStatusCodesEnum.Ok, null));
         if (uas.Final) return;
         uas.IsCancelled = true;
         SendFinal(uas, SIPResponseStatusCodesEnum.RequestTerminated, null);
@@ -310,7 +310,7 @@ public class SIPUserAgent
         switch (request.Method)
         {
             case SIPMethodsEnum.BYE:
-                _transport.SendResponseAsync(ok).Wait();
+                _transport.SendResponseAsync(ok);
                 if (!IsCallActive) return;
                 IsCallActive = false;
                 EndDialog();
@@ -323,14 +323,14 @@ public class SIPUserAgent
                 ok.Body = _media.CreateAnswer(null).ToString();
                 ok.Header.ContentType = "application/sdp";
                 ok.Header.Contact.Add(Contact(_targetEP!));
-                _transport.SendResponseAsync(ok).Wait();
+                _transport.SendResponseAsync(ok);
                 var held = offer.Media.FirstOrDefault()?.Direction is "sendonly" or "inactive";
                 if (held == _remoteHeld) return;
                 _remoteHeld = held;
                 (held ? RemotePutOnHold : RemoteTookOffHold)?.Invoke();
                 return;
             default:
-                _transport.SendResponseAsync(ok).Wait();
+                _transport.SendResponseAsync(ok);
                 return;
         }
     }
