@@ -27,7 +27,7 @@ public class SIPDialogue
     public string? CallId { get; init; }
 }
 
-/// <summary>A sip:, sips: or tel: URI. Host keeps any port ("host:5060"); Params keeps ";..." as written.</summary>
+/// <summary>A sip:, sips: or tel: URI. Host keeps any port ("host:5060"), and a tel: number; Params keeps ";..." as written.</summary>
 public class SIPURI
 {
     public SIPSchemesEnum Scheme { get; set; }
@@ -45,28 +45,30 @@ public class SIPURI
         var semi = rest.IndexOf(';');
         if (semi >= 0) { uri.Params = rest[semi..]; rest = rest[..semi]; }
         var at = rest.LastIndexOf('@');
-        if (uri.Scheme == SIPSchemesEnum.tel) uri.User = rest;
-        else if (at >= 0) { uri.User = rest[..at]; uri.Host = rest[(at + 1)..]; }
+        if (at >= 0) { uri.User = rest[..at]; uri.Host = rest[(at + 1)..]; }
         else uri.Host = rest;
         return uri;
     }
 
-    /// <summary>The host and port to send to (5060 when the URI has none).</summary>
+    /// <summary>The host and port, 5060 when the URI has none.</summary>
+    internal (string host, int port) HostAndPort()
+    {
+        var colon = Host.LastIndexOf(':');
+        return colon > 0 && !Host.EndsWith(']')
+            ? (Host[..colon].Trim('[', ']'), int.Parse(Host[(colon + 1)..]))
+            : (Host.Trim('[', ']'), 5060);
+    }
+
+    /// <summary>The address and port to send to.</summary>
     internal IPEndPoint ToEndPoint()
     {
-        var host = Host;
-        var port = 5060;
-        var colon = host.LastIndexOf(':');
-        if (colon > 0 && !host.EndsWith(']')) { port = int.Parse(host[(colon + 1)..]); host = host[..colon]; }
-        host = host.Trim('[', ']');
+        var (host, port) = HostAndPort();
         var address = IPAddress.TryParse(host, out var ip) ? ip : Dns.GetHostAddresses(host).First();
         return new IPEndPoint(address, port);
     }
 
     public override string ToString() =>
-        Host == "*" ? "*"
-        : Scheme == SIPSchemesEnum.tel ? $"tel:{User}{Params}"
-        : $"{Scheme}:{(User is null ? "" : User + "@")}{Host}{Params}";
+        Host == "*" ? "*" : $"{Scheme}:{(User is null ? "" : User + "@")}{Host}{Params}";
 }
 
 /// <summary>A From, To or Contact value: optional display name, URI and ";name=value" parameters.</summary>

@@ -84,10 +84,14 @@ public class SIPTransport
         return new IPEndPoint(((IPEndPoint)probe.LocalEndPoint!).Address, local.Port);
     }
 
-    /// <summary>Sends a response to the address the request came from (its Via), and keeps it for retransmitted requests.</summary>
+    /// <summary>Sends a response by the request's Via (RFC 3261 18.2.2, with rport), and keeps it for retransmitted requests.</summary>
     public Task SendResponseAsync(SIPResponse response)
     {
-        var to = response.RemoteEndPoint ?? ViaEndPoint(response.Header.Vias[0]);
+        var via = response.Header.Vias[0];
+        var sentBy = new SIPURI { Host = via.Split(' ', 2)[1].Split(';')[0].Trim() };
+        var source = response.RemoteEndPoint;
+        var to = source is null ? sentBy.ToEndPoint()
+            : new IPEndPoint(source.Address, via.Split(';').Any(p => p.Trim().StartsWith("rport", StringComparison.OrdinalIgnoreCase)) ? source.Port : sentBy.HostAndPort().port);
         var channel = Channel;
         SIPResponseOutTraceEvent?.Invoke(new SIPEndPoint(channel.LocalEndPoint), new SIPEndPoint(to), response);
         var data = response.ToBytes();
@@ -111,13 +115,6 @@ public class SIPTransport
     {
         try { Channel.Socket.Send(data, data.Length, to); }
         catch (SocketException) { }
-    }
-
-    private static IPEndPoint ViaEndPoint(string via)
-    {
-        // "SIP/2.0/UDP host:port;branch=..." gives host:port.
-        var sentBy = via.Split(' ', 2)[1].Split(';')[0].Trim();
-        return new SIPURI { Host = sentBy }.ToEndPoint();
     }
 
     private void Receive(SIPUDPChannel channel)
