@@ -13,12 +13,8 @@ public class SipCallTests
     public async Task Invite_ThatCannotBeServed_IsRejected(string dialed, int status)
     {
         using var bed = new SipTestBed();
-        var agent = bed.PbxAgent();
-        var failure = new TaskCompletionSource<int>();
-        agent.ClientCallFailed += (_, _, response) => failure.TrySetResult(response!.StatusCode);
 
-        Assert.False(await bed.PbxDial(agent, dialed).Within());
-        Assert.Equal(status, await failure.Task.Within());
+        Assert.Equal(status, await bed.PbxDialStatusAsync(dialed));
     }
 
     [Fact]
@@ -81,7 +77,7 @@ public class SipCallTests
         Assert.Equal(InboundCallState.Ringing, call.State);
 
         // The one channel is taken by the ringing call.
-        Assert.False(await bed.PbxDial(bed.PbxAgent(), "0311112222").Within());
+        Assert.Equal(486, await bed.PbxDialStatusAsync("0311112222"));
 
         await bed.Simulator.AnswerInboundCallAsync(call.Id);
         Assert.True(await answered.Within());

@@ -77,6 +77,15 @@ internal sealed class SipTestBed : IDisposable
             To = $"<sip:{number}@{Domain}>",
         }, media ?? Media(), 5);
 
+    /// <summary>The final status of a PBX call to the number: 200 when answered, else the failure's.</summary>
+    public async Task<int> PbxDialStatusAsync(string number)
+    {
+        var agent = PbxAgent();
+        SIPResponse? failure = null;
+        agent.ClientCallFailed += (_, _, response) => failure = response;
+        return await PbxDial(agent, number).Within() ? 200 : failure?.StatusCode ?? 0;
+    }
+
     /// <summary>The PBX takes an INVITE from the simulator on an agent of its own and sends 180.</summary>
     public (SIPUserAgent agent, SIPServerUserAgent uas) PbxRing(SIPRequest invite)
     {
