@@ -24,7 +24,6 @@ public sealed record FirewallInspection(
     bool CategoryAssumed, // カテゴリが確かに分かっていたなら false
     string? Error = null);
 
-
 public static class FirewallInspector
 {
     /// <summary>読み取り専用。規則もカテゴリも書き換えない</summary>
