@@ -49,15 +49,15 @@ internal sealed class SipTestBed : IDisposable
         catch (OperationCanceledException) { return null; }
     }
 
-    /// <summary>A REGISTER of the PBX's contracted number with its contact on the PBX transport.</summary>
-    public Task<string?> RegisterAsync(int expires = 3600) => SendRawAsync($"""
+    /// <summary>A REGISTER of the PBX's contracted number with its contact on the PBX transport, or the given one.</summary>
+    public Task<string?> RegisterAsync(int expires = 3600, string? contact = null) => SendRawAsync($"""
         REGISTER sip:{Domain} SIP/2.0
         Via: SIP/2.0/UDP 127.0.0.1:{((IPEndPoint)_raw.Client.LocalEndPoint!).Port};branch=z9hG4bK{Guid.NewGuid():N}
         From: <sip:{Contracted}@{Domain}>;tag=pbx1
         To: <sip:{Contracted}@{Domain}>
         Call-ID: {Guid.NewGuid():N}
         CSeq: 1 REGISTER
-        Contact: <sip:{Contracted}@127.0.0.1:{PbxPort}>
+        Contact: <sip:{contact ?? $"{Contracted}@127.0.0.1:{PbxPort}"}>
         Expires: {expires}
         Content-Length: 0
 
