@@ -132,7 +132,9 @@ public sealed class CallRuleTests
 
         await endPoint.PutOnHoldAsync();
         Talk();
-        await Task.Delay(200);
+        // The tone's timer thread may start late on a loaded machine.
+        for (var i = 0; i < 150 && !HasTone(); i++) await Task.Delay(20);
+        bool HasTone() { lock (toCaller) return toCaller.Any(sample => sample.Length == 160); }
         lock (toCaller)
         {
             Assert.Single(toCaller, voice);
