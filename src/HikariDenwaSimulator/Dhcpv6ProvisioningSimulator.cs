@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text;
+using HikariDenwa.Core.Network;
 
 namespace HikariDenwaSimulator;
 
@@ -180,18 +181,19 @@ public sealed class Dhcpv6ProvisioningSimulator
             var iaPd = options.FirstOrDefault(o => o.Code == OptIaPd);
             if (type != InformationRequest && iaPd.Data is { Length: >= 4 })
             {
-                var prefix = NetworkPrefix();
+                // The same network prefix that the delegated route is set up for.
+                var network = NicConfigurator.ComputeNetworkPrefix(_config.Dhcpv6DelegatedPrefix, _config.Dhcpv6DelegatedPrefixLength);
                 var iaPrefix = new List<byte>();
                 AddUInt32(iaPrefix, PreferredLifetime);
                 AddUInt32(iaPrefix, ValidLifetime);
                 iaPrefix.Add((byte)_config.Dhcpv6DelegatedPrefixLength);
-                iaPrefix.AddRange(prefix.GetAddressBytes());
+                iaPrefix.AddRange(IPAddress.Parse(network.Split('/')[0]).GetAddressBytes());
                 var ia = new List<byte>(iaPd.Data[..4]);
                 AddUInt32(ia, T1);
                 AddUInt32(ia, T2);
                 AddOption(ia, OptIaPrefix, iaPrefix.ToArray());
                 AddOption(reply, OptIaPd, ia.ToArray());
-                given = $"委譲プレフィックス{prefix}/{_config.Dhcpv6DelegatedPrefixLength}・" + given;
+                given = $"委譲プレフィックス{network}・" + given;
             }
             AddOption(reply, OptDnsServers, _localAddress!.GetAddressBytes());
             AddOption(reply, OptSipDomains, EncodeNames(new[] { _config.DhcpSipDomain }));
@@ -220,15 +222,6 @@ public sealed class Dhcpv6ProvisioningSimulator
             offset += length;
         }
         return options;
-    }
-
-    // Dhcpv6DelegatedPrefixの、プレフィックス長より後ろのビットを0にしたもの。
-    private IPAddress NetworkPrefix()
-    {
-        var bytes = IPAddress.Parse(_config.Dhcpv6DelegatedPrefix).GetAddressBytes();
-        for (var bit = _config.Dhcpv6DelegatedPrefixLength; bit < 128; bit++)
-            bytes[bit / 8] &= (byte)~(0x80 >> (bit % 8));
-        return new IPAddress(bytes);
     }
 
     // DHCPv4のオプション125と同じ中身: 契約番号、追加番号を順に202、SIPドメインを204、
