@@ -52,13 +52,22 @@ static void on_frame(t30_state_t *t30, void *user, int direction, const uint8_t 
         f->frame(f->frame_user, direction, msg, len);
 }
 
+/* spandsp hands phase B and D the T.30 frame code; the callbacks get the T.30 status (T30_ERR_*) instead. */
+static int current_status(t30_state_t *t30)
+{
+    t30_stats_t stats;
+
+    t30_get_transfer_statistics(t30, &stats);
+    return stats.current_status;
+}
+
 static int on_phase_b(t30_state_t *t30, void *user, int result)
 {
     faxsend_t *f = user;
 
-    (void) t30;
+    (void) result;
     if (f->phase_b)
-        f->phase_b(f->phase_b_user, result);
+        f->phase_b(f->phase_b_user, current_status(t30));
     return T30_ERR_OK;
 }
 
@@ -66,9 +75,9 @@ static int on_phase_d(t30_state_t *t30, void *user, int result)
 {
     faxsend_t *f = user;
 
-    (void) t30;
+    (void) result;
     if (f->phase_d)
-        f->phase_d(f->phase_d_user, result);
+        f->phase_d(f->phase_d_user, current_status(t30));
     return T30_ERR_OK;
 }
 

@@ -263,7 +263,7 @@ public class SIPUserAgent
         Send(cancel, null);
     }
 
-    /// <summary>Sends BYE in the dialog.</summary>
+    /// <summary>Sends BYE in the dialog and, as the call ends, raises OnCallHungup.</summary>
     public void Hangup()
     {
         if (!IsCallActive) return;
@@ -271,6 +271,7 @@ public class SIPUserAgent
         _cseq++;
         Send(Request(SIPMethodsEnum.BYE), null);
         EndDialog();
+        OnCallHungup?.Invoke(new SIPDialogue { CallId = _callId });
     }
 
     public void PutOnHold() => ReInvite("sendonly");

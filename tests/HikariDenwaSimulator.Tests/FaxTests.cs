@@ -12,12 +12,7 @@ public class FaxTests
     [Fact]
     public async Task FaxTestCall_ToFaxReceiveNumber_SendsThePages_ThatAreReceivedIntoTiff()
     {
-        using var bed = new SipTestBed(c =>
-        {
-            c.SimulatorContractedNumber = c.FaxReceiveNumber = FaxNumber;
-            c.ContractedChannelCount = 2;
-        });
-        await bed.RegisterAsync(contact: $"{FaxNumber}@127.0.0.1:{SipTestBed.SimPort}");
+        using var bed = await FaxBedAsync();
         var tiff = Path.Combine(Path.GetTempPath(), $"fax-{Guid.NewGuid():N}.tif");
         File.WriteAllBytes(tiff, Tiff(pages: 2, rows: 40));
         var received = new TaskCompletionSource<(string path, int pages, bool success)>();
@@ -31,6 +26,9 @@ public class FaxTests
 
             Assert.True(await sending.WaitAsync(Transfer));
             Assert.True(bed.Logged("[網→PBX試験発信(FAX)] 送信完了。2ページ送信"));
+            // Phase B and D tell the T.30 status, and a good transfer has no error in it.
+            Assert.True(bed.Logged("[網→PBX試験発信(FAX)] [T30 PhaseD] 0(OK)"));
+            Assert.DoesNotContain(bed.Log, l => l.Contains("[T30 Phase") && !l.EndsWith("0(OK)"));
             var (path, pages, success) = await received.Task.WaitAsync(Transfer);
             Assert.True(success);
             Assert.Equal(2, pages);
@@ -46,6 +44,50 @@ public class FaxTests
         {
             File.Delete(tiff);
         }
+    }
+
+    /// <summary>The hang-up button mid-transfer ends the fax test call and frees its channel for the next one.</summary>
+    [Fact]
+    public async Task FaxTestCall_HungUpMidTransfer_Returns_AndTheNextFaxTestCallGoesThrough()
+    {
+        using var bed = await FaxBedAsync();
+        var tiff = Path.Combine(Path.GetTempPath(), $"fax-{Guid.NewGuid():N}.tif");
+        File.WriteAllBytes(tiff, Tiff(pages: 2, rows: 40));
+        try
+        {
+            var sending = bed.Simulator.PlaceTestFaxCallToPbxAsync(FaxNumber, SipTestBed.PbxCaller, tiff);
+            for (var i = 0; i < 600 && !bed.Logged("[網→PBX試験発信(FAX)] [T30 PhaseD]"); i++) await Task.Delay(100);
+            bed.Simulator.HangupFaxTestCall();
+
+            Assert.True(await sending.WaitAsync(Transfer));
+            Assert.False(bed.Logged("送信完了"));
+            // The receiving leg logs the BYE last, after both channels are back.
+            for (var i = 0; i < 100 && !bed.Logged("受信中に相手が切断しました"); i++) await Task.Delay(100);
+            Assert.True(bed.Logged("受信中に相手が切断しました"));
+            Assert.True(bed.Logged("[チャンネル] 使用中 0/2ch"));
+            Assert.False(bed.Simulator.IsFaxTestCallInProgress);
+
+            Assert.True(await bed.Simulator.PlaceTestFaxCallToPbxAsync(FaxNumber, SipTestBed.PbxCaller, tiff).WaitAsync(Transfer));
+            Assert.True(bed.Logged("[網→PBX試験発信(FAX)] 送信完了。2ページ送信"));
+        }
+        finally
+        {
+            File.Delete(tiff);
+            foreach (var path in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, SipCallSimulator.FaxReceiveFolderName)))
+                File.Delete(path);
+        }
+    }
+
+    /// <summary>Two channels, and the PBX contact registered is the simulator's own fax receive number.</summary>
+    private static async Task<SipTestBed> FaxBedAsync()
+    {
+        var bed = new SipTestBed(c =>
+        {
+            c.SimulatorContractedNumber = c.FaxReceiveNumber = FaxNumber;
+            c.ContractedChannelCount = 2;
+        });
+        await bed.RegisterAsync(contact: $"{FaxNumber}@127.0.0.1:{SipTestBed.SimPort}");
+        return bed;
     }
 
     /// <summary>An uncompressed bilevel little-endian TIFF of white pages, 1728 pixels wide at 204×98 dpi.</summary>
