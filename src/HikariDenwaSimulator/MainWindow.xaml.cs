@@ -1019,8 +1019,9 @@ public partial class MainWindow : Window
         RefreshTestCallNumbers();
         RefreshSimulatorNumbers();
 
-        // 接続NIC
-        if (!string.IsNullOrWhiteSpace(profile.NetworkInterfaceName))
+        // 接続NIC. While NIC settings are applied the adapter stays, so that Revert acts on the
+        // one that was configured.
+        if (!_nicApplied && !string.IsNullOrWhiteSpace(profile.NetworkInterfaceName))
         {
             _config.NetworkInterfaceName = profile.NetworkInterfaceName;
             RefreshNicSelection();

@@ -89,7 +89,9 @@ public sealed class SimulatorConfig
         }
 
         // IPv4側:DHCP v4 で配るもの＋SIPの待受先。
-        V(nameof(ListenAddress), ListenAddress, AddressFamily.InterNetwork, invalid);
+        // A blank ListenAddress listens on every address, so only a filled one is checked.
+        if (!string.IsNullOrWhiteSpace(ListenAddress))
+            V(nameof(ListenAddress), ListenAddress, AddressFamily.InterNetwork, invalid);
         V(nameof(DhcpSimulatorAddress), DhcpSimulatorAddress, AddressFamily.InterNetwork, invalid);
         V(nameof(DhcpOfferedClientAddress), DhcpOfferedClientAddress, AddressFamily.InterNetwork, invalid);
         V(nameof(DhcpSubnetMask), DhcpSubnetMask, AddressFamily.InterNetwork, invalid);

@@ -728,17 +728,17 @@ public sealed class SipCallSimulator
         SIPCallResponseDelegate onRinging = (_, _) => bridge.StartRingbackAsync();
         _faxTestUserAgent.ClientCallRinging += onRinging;
 
-        var media = CreateFaxMediaSession(bridge, RtpBindAddress(_config));
-        var (callerIdentity, callerHeaders) = BuildCallerIdentity(caller, domain);
-        var callDescriptor = new SIPCallDescriptor(remoteUri, null)
-        {
-            To = toHeader,
-            From = callerIdentity,
-            CustomHeaders = BuildOutboundSessionTimerHeaders([$"P-Called-Party-ID: {toHeader}", .. callerHeaders]),
-        };
-
         try
         {
+            var media = CreateFaxMediaSession(bridge, RtpBindAddress(_config));
+            var (callerIdentity, callerHeaders) = BuildCallerIdentity(caller, domain);
+            var callDescriptor = new SIPCallDescriptor(remoteUri, null)
+            {
+                To = toHeader,
+                From = callerIdentity,
+                CustomHeaders = BuildOutboundSessionTimerHeaders([$"P-Called-Party-ID: {toHeader}", .. callerHeaders]),
+            };
+
             // A ring timeout of 30 is passed; a failure or no-answer returns through the finally
             // block, which releases the channel.
             var answered = await _faxTestUserAgent.Call(callDescriptor, media, 30);
@@ -964,8 +964,9 @@ public sealed class SipCallSimulator
     {
         // A ringback-only session answers the INVITE's offer; its port is remembered so the real
         // answer can reuse it.
-        var earlyMedia = CreateEarlyMediaSession(RtpBindAddress(_config));
+        // The offer is parsed first, so an INVITE without SDP fails before any RTP socket exists.
         var offer = SDP.ParseSDPDescription(call.Invite!.Body!);
+        var earlyMedia = CreateEarlyMediaSession(RtpBindAddress(_config));
         earlyMedia.SetRemoteDescription(SIPSorcery.SIP.App.SdpType.offer, offer);
         var earlyAnswerSdp = earlyMedia.CreateAnswer(null);
         // If a CANCEL arrived while the answer SDP was being built, the early session is closed
@@ -1088,7 +1089,8 @@ public sealed class SipCallSimulator
         lock (_inboundLock)
         {
             // The list keeps insertion order, so the first Ringing entry is the earliest arrival.
-            call = _inboundCalls.FirstOrDefault(c => c.State == InboundCallState.Ringing);
+            // Outbound test calls ringing at the PBX are not answered here.
+            call = _inboundCalls.FirstOrDefault(c => c.State == InboundCallState.Ringing && !c.Outbound);
         }
         return call is not null ? AnswerInboundCallAsync(call.Id) : Task.CompletedTask;
     }
@@ -1164,7 +1166,11 @@ public sealed class SipCallSimulator
             }
             call.TalkMedia = mediaSession;
             // The session timer headers echo the INVITE's Session-Expires when it has one.
-            await call.Agent.Answer(call.ServerAgent, mediaSession, BuildSessionTimerAnswerHeaders(call.Invite!), null);
+            if (!await call.Agent.Answer(call.ServerAgent, mediaSession, BuildSessionTimerAnswerHeaders(call.Invite!), null))
+            {
+                EndInboundCall(call, "応答できませんでした。", sendTermination: false);
+                return;
+            }
         }
         catch (Exception ex)
         {
@@ -1376,7 +1382,11 @@ public sealed class SipCallSimulator
                 EndInboundCall(call, null, sendTermination: false);
                 return;
             }
-            await agent.Answer(call.ServerAgent, mediaSession, BuildSessionTimerAnswerHeaders(inviteRequest), null);
+            if (!await agent.Answer(call.ServerAgent, mediaSession, BuildSessionTimerAnswerHeaders(inviteRequest), null))
+            {
+                EndInboundCall(call, "応答できませんでした。", sendTermination: false);
+                return;
+            }
         }
         catch (Exception ex)
         {
@@ -1956,8 +1966,8 @@ public sealed class SipCallSimulator
         try
         {
             // 折り返し先の呼び出し中は、元の発信へ早期メディアで呼び出し音を送る。
-            var earlyMedia = CreateEarlyMediaSession(RtpBindAddress(_config));
             var offer = SDP.ParseSDPDescription(inviteRequest.Body!);
+            var earlyMedia = CreateEarlyMediaSession(RtpBindAddress(_config));
             earlyMedia.SetRemoteDescription(SIPSorcery.SIP.App.SdpType.offer, offer);
             var earlyAnswerSdp = earlyMedia.CreateAnswer(null);
             // A CANCEL before ringing is handled by returning; the finally block then ends the
@@ -2035,7 +2045,10 @@ public sealed class SipCallSimulator
                 {
                     return;
                 }
-                await session.Leg1Agent.Answer(serverUserAgent, leg1Media, BuildSessionTimerAnswerHeaders(inviteRequest), null);
+                if (!await session.Leg1Agent.Answer(serverUserAgent, leg1Media, BuildSessionTimerAnswerHeaders(inviteRequest), null))
+                {
+                    return;
+                }
                 // Once established, the session stays in the list and is ended by a leg hangup or
                 // by the operator instead of by the finally block.
                 established = true;

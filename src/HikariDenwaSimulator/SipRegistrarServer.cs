@@ -104,8 +104,9 @@ public sealed class SipRegistrarServer
         // An empty string is used when From or its user part is missing.
         var number = sipRequest.Header.From?.FromURI?.User ?? "";
 
-        // A refresh with the same state and number raises no event.
-        if (newState == IsRegistered && number == RegisteredNumber)
+        // A refresh with the same state and number raises no event, nor does a repeated unregister
+        // (the stored number is empty then).
+        if (newState == IsRegistered && (!newState || number == RegisteredNumber))
             return;
 
         IsRegistered = newState;

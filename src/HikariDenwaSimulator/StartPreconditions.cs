@@ -97,12 +97,12 @@ public static class StartPreconditions
 
     /// <summary>
     /// IPAddress.Parse throws on bad input, so this must only be reached after
-    /// ValidateNetworkSettings returned null. RaLocalAddress is required only when DHCPv6 is
-    /// enabled.
+    /// ValidateNetworkSettings returned null. A blank ListenAddress listens on every address and
+    /// is not required; RaLocalAddress is required only when DHCPv6 is enabled.
     /// </summary>
     private static IEnumerable<IPAddress> RequiredAddresses(SimulatorConfig config)
     {
-        yield return IPAddress.Parse(config.ListenAddress);
+        if (!string.IsNullOrWhiteSpace(config.ListenAddress)) yield return IPAddress.Parse(config.ListenAddress);
         yield return IPAddress.Parse(config.DhcpSimulatorAddress);
         if (config.Dhcpv6Enabled) yield return IPAddress.Parse(config.RaLocalAddress);
     }

@@ -445,6 +445,8 @@ public sealed class T30AudioBridge : IAudioSource, IAudioSink, IDisposable
         {
             // A speaker start failure is ignored and the loop still runs.
             try { await _localSpeaker.StartAudioSink(); } catch { }
+            // Dispose may have run during the await; its StopRingback would not see a later thread.
+            if (_disposed) return;
             _ringbackCts = new CancellationTokenSource();
             // _ringbackCts is assigned before Start, so the lambda always reads a non-null source.
             _ringbackThread = new System.Threading.Thread(() => RunRingbackLoop(_ringbackCts!.Token))

@@ -10,7 +10,7 @@ public sealed class StartConditionTests
 {
     [Theory]
     [InlineData(null, null, null)]
-    [InlineData(nameof(SimulatorConfig.ListenAddress), "", "ListenAddress")]
+    [InlineData(nameof(SimulatorConfig.ListenAddress), "127.0.0.x", "ListenAddress")]
     [InlineData(nameof(SimulatorConfig.DhcpSubnetMask), "::1", "DhcpSubnetMask")]
     [InlineData(nameof(SimulatorConfig.RaLocalAddress), "127.0.0.1", "RaLocalAddress")]
     [InlineData(nameof(SimulatorConfig.DhcpSimulatorAddress), "10.0.0.x", "DhcpSimulatorAddress、EffectiveSipServerAddress")]
@@ -153,6 +153,19 @@ public sealed class StartConditionTests
         Assert.False(lifecycle.IsRunning);
         Assert.NotNull(lifecycle.LastError);
         AssertPortsFree(5062);
+    }
+
+    [Fact]
+    public void BlankListenAddressStartsOnEveryAddress()
+    {
+        var config = TestConfigs.Loopback(5062);
+        config.ListenAddress = "";
+        config.SimulatorContractedNumber = "0312345670";
+        Assert.Empty(StartPreconditions.FindMissing(config, new[] { Nic("lo", "127.0.0.1", "::1") }));
+
+        var (lifecycle, _) = Lifecycle(config);
+        Assert.True(lifecycle.Start(), lifecycle.LastError);
+        lifecycle.Stop();
     }
 
     [Fact]
