@@ -47,7 +47,7 @@ public sealed class RingbackToneAudioSource : IAudioSource, IDisposable
     /// A peak of 8000 stays well inside the short range even at an envelope of 1.0.
     /// </summary>
     private static readonly short[] RingbackCycleSamples = NttRingbackTone.BuildCycleSamples(SampleRate, 8000);
-    private readonly short[] CycleSamples;
+    private readonly short[] _cycleSamples;
     private readonly AudioEncoder _codec = new();
     private readonly short[] _frameBuffer = new short[SamplesPerFrame];
     private Timer? _timer;
@@ -72,7 +72,7 @@ public sealed class RingbackToneAudioSource : IAudioSource, IDisposable
     {
         // An empty cycle would make the modulo in SendFrame divide by zero.
         if (cycleSamples.Length == 0) throw new ArgumentException("トーンの周期が空です。", nameof(cycleSamples));
-        CycleSamples = cycleSamples;
+        _cycleSamples = cycleSamples;
     }
 
     public List<AudioFormat> GetAudioSourceFormats() => new() { PcmuFormat };
@@ -110,8 +110,8 @@ public sealed class RingbackToneAudioSource : IAudioSource, IDisposable
         if (_paused || !HasEncodedAudioSubscribers()) return;
         for (var i = 0; i < SamplesPerFrame; i++)
         {
-            _frameBuffer[i] = CycleSamples[_position];
-            _position = (_position + 1) % CycleSamples.Length;
+            _frameBuffer[i] = _cycleSamples[_position];
+            _position = (_position + 1) % _cycleSamples.Length;
         }
         byte[] payload;
         try { payload = _codec.EncodeAudio(_frameBuffer, PcmuFormat); }

@@ -30,7 +30,7 @@ namespace HikariDenwaSimulator;
 
 /// <summary>
 /// 網側の SIP UA。
-/// 模擬番号(DHCP_CONTRACTED_NUMBER＋追加分)宛の INVITE は、PBXへ折り返し着信として
+/// 模擬番号(DhcpContractedNumber＋追加分)宛の INVITE は、PBXへ折り返し着信として
 /// 送り返し、両方の呼が成立したら双方向の音声を中継する。
 /// 外線メディア回線の番号宛は手動応答の着信(FAX受信番号はFAX機として自動応答)として扱い、
 /// それ以外は 486(話中)を返す。網→PBXの試験発信・同時着信試験も行う。
@@ -411,7 +411,7 @@ public sealed class SipCallSimulator
     private static bool IsTooShortForLocalDial(string dialedNumber)
         => dialedNumber.Length > 0 && dialedNumber.Length < 6 && dialedNumber[0] != '1';
 
-    /// 模擬番号の一覧。DHCP_CONTRACTED_NUMBERを最初の1件として、DHCP_ADDITIONAL_NUMBERS
+    /// 模擬番号の一覧。DhcpContractedNumberを最初の1件として、DhcpAdditionalNumbers
     /// (追加番号)をつなげて返す。
     public IReadOnlyList<string> GetSimulatedNumbers()
     {
@@ -427,7 +427,7 @@ public sealed class SipCallSimulator
         return numbers;
     }
 
-    /// <summary>外線メディア回線(SIMULATOR_CONTRACTED_NUMBER/SIMULATOR_ADDITIONAL_NUMBERS)として
+    /// <summary>外線メディア回線(SimulatorContractedNumber/SimulatorAdditionalNumbers)として
     /// 待ち受けている番号。</summary>
     public IReadOnlyList<string> GetSimulatorNumbers()
     {
@@ -1809,11 +1809,11 @@ public sealed class SipCallSimulator
             StopLocalTone(ref player, ref stream);
             var wavData = WrapPcmAsWav(toneSamples);
             var wavStream = new MemoryStream(wavData);
-            var player2 = new SoundPlayer(wavStream);
-            player2.Load();
-            player2.PlayLooping();
+            var newPlayer = new SoundPlayer(wavStream);
+            newPlayer.Load();
+            newPlayer.PlayLooping();
             stream = wavStream;
-            player = player2;
+            player = newPlayer;
         }
         catch (Exception ex)
         {
@@ -1848,10 +1848,10 @@ public sealed class SipCallSimulator
         double phase = 0;
         for (var i = 0; i < sampleRate; i++)
         {
-            var freq_i = (i / samplesPerPhase) % 2 == 0 ? 527 : 655;
+            var freq = (i / samplesPerPhase) % 2 == 0 ? 527 : 655;
             // The phase accumulates across segments rather than restarting, so each frequency
             // switch continues the waveform without a jump.
-            phase += 2 * Math.PI * freq_i / sampleRate;
+            phase += 2 * Math.PI * freq / sampleRate;
             if (phase > 2 * Math.PI)
             {
                 phase -= 2 * Math.PI;
@@ -1985,8 +1985,8 @@ public sealed class SipCallSimulator
             {
                 // The call back is addressed to the matched full number at the SIP domain and also
                 // carries it in P-Called-Party-ID.
-                var outboxUri = $"<sip:{dialedNumber}@{_config.DhcpSipDomain}>";
-                var calledPartyHeader = $"P-Called-Party-ID: {outboxUri}";
+                var toHeader = $"<sip:{dialedNumber}@{_config.DhcpSipDomain}>";
+                var calledPartyHeader = $"P-Called-Party-ID: {toHeader}";
                 var customHeaders = BuildOutboundSessionTimerHeaders(calledPartyHeader);
                 if (callerIdHeader is not null)
                 {
@@ -2004,7 +2004,7 @@ public sealed class SipCallSimulator
                 session.Leg2Media = loopbackMedia;
                 var leg2Call = new SIPCallDescriptor(registeredContact.ToString()!, null)
                 {
-                    To = outboxUri,
+                    To = toHeader,
                     From = callerFromUri,
                     CustomHeaders = customHeaders,
                 };

@@ -237,7 +237,7 @@ public sealed class T30AudioBridge : IAudioSource, IAudioSink, IDisposable
     public void GotEncodedMediaFrame(EncodedAudioFrame frame)
     {
         SetAudioSinkFormat(frame.AudioFormat);
-        GotAudioRtp(RingbackDummyEndPoint, 0, 0, 0, frame.AudioFormat.FormatID, false, frame.EncodedAudio);
+        GotAudioRtp(PlaceholderEndPoint, 0, 0, 0, frame.AudioFormat.FormatID, false, frame.EncodedAudio);
     }
 
     // ------------------------------------------------------------------
@@ -369,7 +369,7 @@ public sealed class T30AudioBridge : IAudioSource, IAudioSink, IDisposable
     // ------------------------------------------------------------------
     private static readonly AudioFormat PcmuFormat =
         new(AudioCodecsEnum.PCMU, 0, SampleRate, 1, null);
-    private static readonly IPEndPoint RingbackDummyEndPoint = new(IPAddress.Loopback, 0);
+    private static readonly IPEndPoint PlaceholderEndPoint = new(IPAddress.Loopback, 0);
     private static readonly short[] RingbackCycleSamples = NttRingbackTone.BuildCycleSamples(SampleRate, 8000);
     public List<AudioFormat> GetAudioSinkFormats() => new() { PcmuFormat };
 
