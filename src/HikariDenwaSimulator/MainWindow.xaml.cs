@@ -57,7 +57,7 @@ public partial class MainWindow : Window
     private readonly InboundCallInfo?[] _lineSlots = new InboundCallInfo?[LineButtonCount]; // index = 外線ボタン位置（0始まり）
     private int _selectedLine = -1; // -1 = 選択なし
     private int _pendingOutboundSlot = -1; // 外線ボタン発の発信待ち席番号。受理されると発信呼が席を予約する（-1=なし）
-    private readonly DispatcherTimer _lineLampTimer = new() { Interval = TimeSpan.FromMilliseconds(125) };
+    private readonly DispatcherTimer _lineLampTimer = new() { Interval = TimeSpan.FromMilliseconds(LineLampPattern.CellMilliseconds) };
     private readonly System.Diagnostics.Stopwatch _lineLampClock = System.Diagnostics.Stopwatch.StartNew();
     private Brush? _lampOffBrush, _lampRedBrush, _lampGreenBrush;
     private Brush? _lineBorderBrush, _lineSelectedBorderBrush;

@@ -17,9 +17,9 @@ public static class NttRingbackTone
     {
         // At 8000 Hz this gives 8000 × 3000 / 1000 = 24000 samples. Only the first 8000 are
         // written; the remaining 16000 stay zero as the silent part.
-        var sampleCount = sampleRate * CycleMilliseconds / OnMilliseconds;
+        var sampleCount = sampleRate * CycleMilliseconds / 1000;
         // This always equals sampleRate, because it is one second of tone.
-        var onSampleCount = sampleRate * OnMilliseconds / OnMilliseconds;
+        var onSampleCount = sampleRate * OnMilliseconds / 1000;
         var samples = new short[sampleCount];
         for (var i = 0; i < onSampleCount; i++)
         {

@@ -225,7 +225,7 @@ public sealed class SipCallSimulator
         winEndPoint.RestrictFormats(format => format.Codec == PbxVoiceMedia.VoiceCodec);
         // The hold tone cycle is generated at LocalToneSampleRate, the same 8 kHz rate as the
         // other local tones.
-        var source = new HoldableAudioEndPoint(winEndPoint, winEndPoint, HoldTone.BuildCycleSamples(LocalToneSampleRate, LocalToneSampleRate));
+        var source = new HoldableAudioEndPoint(winEndPoint, winEndPoint, HoldTone.BuildCycleSamples(LocalToneSampleRate, 8000));
         var session = new VoIPMediaSession(new VoIPMediaSessionConfig
         {
             MediaEndPoint = new MediaEndPoints { AudioSource = source, AudioSink = source },
@@ -409,7 +409,7 @@ public sealed class SipCallSimulator
     /// matching.
     /// </summary>
     private static bool IsTooShortForLocalDial(string dialedNumber)
-        => dialedNumber.Length > 0 && dialedNumber.Length < 6 && dialedNumber[0] != '1';
+        => dialedNumber.Length > 0 && dialedNumber.Length < MinimumDigitsForLocalDial && dialedNumber[0] != '1';
 
     /// 模擬番号の一覧。DhcpContractedNumberを最初の1件として、DhcpAdditionalNumbers
     /// (追加番号)をつなげて返す。
@@ -652,7 +652,7 @@ public sealed class SipCallSimulator
     {
         // Bounds the page count because it also sizes the transfer timeout at 3 minutes per page;
         // for example, 4 pages allow 12 minutes.
-        if (pageCount < 1 || pageCount > 50)
+        if (pageCount < 1 || pageCount > FaxDocumentConverter.MaximumPages)
         {
             throw new ArgumentOutOfRangeException(nameof(pageCount));
         }
@@ -1711,7 +1711,7 @@ public sealed class SipCallSimulator
     /// Uses the shared ringback cycle builder at the local sample rate.
     /// </summary>
     private void StartOutboundTestRingback()
-        => StartLocalTone(ref _outboundTestRingbackPlayer, ref _outboundTestRingbackStream, "擬似RBT", NttRingbackTone.BuildCycleSamples(LocalToneSampleRate, LocalToneSampleRate));
+        => StartLocalTone(ref _outboundTestRingbackPlayer, ref _outboundTestRingbackStream, "擬似RBT", NttRingbackTone.BuildCycleSamples(LocalToneSampleRate, 8000));
 
     private void StopOutboundTestRingback()
         => StopLocalTone(ref _outboundTestRingbackPlayer, ref _outboundTestRingbackStream);
@@ -2466,7 +2466,7 @@ public sealed class SipCallSimulator
         var acquiredChannels = 0;
         // Null tells subscribers a new test has started, before any result exists.
         OnConcurrentTestResult?.Invoke(null);
-        OnLog?.Invoke($"[同時着信試験] {calledNumber} 宛へ約1秒間隔で発信を開始します(最大{50}本)。");
+        OnLog?.Invoke($"[同時着信試験] {calledNumber} 宛へ約1秒間隔で発信を開始します(最大50本)。");
 
         var remoteUri = registeredContact.ToString()!;
         var domain = _config.DhcpSipDomain;
