@@ -1632,7 +1632,7 @@ public partial class MainWindow : Window
         _callSimulator.Hangup();
     }
 
-   private async void TestCallButton_Click(object sender, RoutedEventArgs e)
+    private async void TestCallButton_Click(object sender, RoutedEventArgs e)
     {
         // A leftover reservation from a line button is dropped, so this call takes the lowest free
         // slot instead.

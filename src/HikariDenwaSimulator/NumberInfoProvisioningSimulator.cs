@@ -94,7 +94,7 @@ public sealed class NumberInfoProvisioningSimulator : IDisposable
             catch (ObjectDisposedException) { break; }
             catch (SocketException) { continue; }
             // The bytes are copied out because the buffer is reused by the next receive.
-            try { HandleDnsQuery(buffer[..received.ReceivedBytes].ToArray(), (IPEndPoint)received.RemoteEndPoint); }
+            try { HandleDnsQuery(buffer[..received.ReceivedBytes], (IPEndPoint)received.RemoteEndPoint); }
             catch (Exception ex) { OnLog?.Invoke($"[番号情報照会][DNS] 要求の処理中にエラーが発生しました: {ex.GetType().Name}: {ex.Message}"); }
         }
     }

@@ -79,7 +79,7 @@ public sealed class RtpAudioBridge : IAudioSource, IAudioSink
     private void ForwardFrame(EncodedAudioFrame frame)
     {
         // Converts duration back to clock units. For example, 20 ms * 8000 / 1000 = 160.
-        OnAudioSourceEncodedSample?.Invoke((uint)((int)frame.DurationMilliSeconds * frame.AudioFormat.ClockRate) / 1000, frame.EncodedAudio);
+        OnAudioSourceEncodedSample?.Invoke((uint)(frame.DurationMilliSeconds * frame.AudioFormat.ClockRate) / 1000, frame.EncodedAudio);
         OnAudioSourceEncodedFrameReady?.Invoke(frame);
     }
 }

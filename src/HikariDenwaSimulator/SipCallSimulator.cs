@@ -173,7 +173,7 @@ public sealed class SipCallSimulator
     /// PbxVoiceMedia.VoiceCodec, so negotiation can only settle on that codec. disableSource is
     /// passed through to stop sending captured audio.
     /// </summary>
-    private static VoIPMediaSession CreateMediaSession(bool disableSource, System.Net.IPAddress bindAddress, int bindPort = 0)
+    private static VoIPMediaSession CreateMediaSession(bool disableSource, IPAddress bindAddress, int bindPort = 0)
     {
         var winEndPoint = new WindowsAudioEndPoint(new AudioEncoder(includeOpus: false), -1, -1, disableSource, false);
         // Without this restriction the endpoint would offer every codec the encoder supports.
@@ -188,7 +188,7 @@ public sealed class SipCallSimulator
 
     /// FAXの通話。T30AudioBridge を音声の代わりに載せる。WindowsAudioEndPoint をメディア端点として使わないのは
     /// マイク/スピーカーを開かせず、T.30信号だけで進行させるため。
-    private static VoIPMediaSession CreateFaxMediaSession(T30AudioBridge bridge, System.Net.IPAddress bindAddress) =>
+    private static VoIPMediaSession CreateFaxMediaSession(T30AudioBridge bridge, IPAddress bindAddress) =>
         new(new VoIPMediaSessionConfig
         {
             MediaEndPoint = new MediaEndPoints
@@ -200,7 +200,7 @@ public sealed class SipCallSimulator
         });
 
     /// 両呼が成立した折り返し試験の通話。LoopbackSession を参照。
-    private static VoIPMediaSession CreateBridgeMediaSession(RtpAudioBridge bridge, System.Net.IPAddress bindAddress, int bindPort = 0) =>
+    private static VoIPMediaSession CreateBridgeMediaSession(RtpAudioBridge bridge, IPAddress bindAddress, int bindPort = 0) =>
         new(new VoIPMediaSessionConfig
         {
             MediaEndPoint = new MediaEndPoints
@@ -218,7 +218,7 @@ public sealed class SipCallSimulator
     /// The wrapper is returned with the session so callers can later call PutOnHoldAsync and
     /// TakeOffHoldAsync and dispose it.
     /// </summary>
-    private static (VoIPMediaSession session, HoldableAudioEndPoint source) CreateVoiceMediaSession(bool disableSource, System.Net.IPAddress bindAddress, int bindPort)
+    private static (VoIPMediaSession session, HoldableAudioEndPoint source) CreateVoiceMediaSession(bool disableSource, IPAddress bindAddress, int bindPort)
     {
         // 保留中は保留音を送る。
         var winEndPoint = new WindowsAudioEndPoint(new AudioEncoder(includeOpus: false), -1, -1, disableSource, false);
@@ -967,7 +967,7 @@ public sealed class SipCallSimulator
         // The offer is parsed first, so an INVITE without SDP fails before any RTP socket exists.
         var offer = SDP.ParseSDPDescription(call.Invite!.Body!);
         var earlyMedia = CreateEarlyMediaSession(RtpBindAddress(_config));
-        earlyMedia.SetRemoteDescription(SIPSorcery.SIP.App.SdpType.offer, offer);
+        earlyMedia.SetRemoteDescription(SdpType.offer, offer);
         var earlyAnswerSdp = earlyMedia.CreateAnswer(null);
         // If a CANCEL arrived while the answer SDP was being built, the early session is closed
         // and nothing is listed.
@@ -1968,7 +1968,7 @@ public sealed class SipCallSimulator
             // 折り返し先の呼び出し中は、元の発信へ早期メディアで呼び出し音を送る。
             var offer = SDP.ParseSDPDescription(inviteRequest.Body!);
             var earlyMedia = CreateEarlyMediaSession(RtpBindAddress(_config));
-            earlyMedia.SetRemoteDescription(SIPSorcery.SIP.App.SdpType.offer, offer);
+            earlyMedia.SetRemoteDescription(SdpType.offer, offer);
             var earlyAnswerSdp = earlyMedia.CreateAnswer(null);
             // A CANCEL before ringing is handled by returning; the finally block then ends the
             // session and frees both channels.
@@ -2131,7 +2131,7 @@ public sealed class SipCallSimulator
     /// Only a ringback source is attached, with no sink, so RTP received during early media is not
     /// played.
     /// </summary>
-    internal static VoIPMediaSession CreateEarlyMediaSession(System.Net.IPAddress bindAddress, int bindPort = 0)
+    internal static VoIPMediaSession CreateEarlyMediaSession(IPAddress bindAddress, int bindPort = 0)
     {
         var endPoint = new MediaEndPoints { AudioSource = new RingbackToneAudioSource() };
         return new VoIPMediaSession(new VoIPMediaSessionConfig
@@ -2287,7 +2287,7 @@ public sealed class SipCallSimulator
 
     /// <summary>送出するSDPを整える(o=のループバックアドレス置換、ptime付与、
     /// telephone-eventの範囲を0-15に、a=mid/a=ssrc行の削除)。</summary>
-    private static string? NormalizeOutboundSdp(string? body, SIPHeader header, System.Net.IPAddress localAddress)
+    private static string? NormalizeOutboundSdp(string? body, SIPHeader header, IPAddress localAddress)
     {
         if (string.IsNullOrEmpty(body) || !body.Contains("m=audio", StringComparison.Ordinal))
         {
@@ -2622,7 +2622,7 @@ public sealed class SipCallSimulator
     /// Sends a generated sine wave with no sink, so each leg carries audio without opening any
     /// device.
     /// </summary>
-    private static VoIPMediaSession CreateConcurrentTestMediaSession(System.Net.IPAddress bindAddress)
+    private static VoIPMediaSession CreateConcurrentTestMediaSession(IPAddress bindAddress)
     {
         var audioSource = new AudioExtrasSource(new AudioEncoder(includeOpus: false), new AudioSourceOptions
         {
@@ -2637,7 +2637,7 @@ public sealed class SipCallSimulator
     }
 
     /// <summary>待受けアドレスが特定のアドレスならRTPもそこで待ち受ける(未指定・Anyなら null)。</summary>
-    internal static System.Net.IPAddress? RtpBindAddress(SimulatorConfig config)
+    internal static IPAddress? RtpBindAddress(SimulatorConfig config)
         => IPAddress.TryParse(config.ListenAddress, out var address) && !address.Equals(IPAddress.Any) && !address.Equals(IPAddress.IPv6Any)
             ? address
             : null;

@@ -55,8 +55,8 @@ public sealed class T30AudioBridge : IAudioSource, IAudioSink, IDisposable
     /// </summary>
     private volatile bool _localPlaybackMuted;
 
-    private System.Threading.Thread? _ringbackThread;
-    private System.Threading.CancellationTokenSource? _ringbackCts;
+    private Thread? _ringbackThread;
+    private CancellationTokenSource? _ringbackCts;
     private long _pumpCount;
     private long _shortFillCount;
     private int _worstShortfall;
@@ -449,7 +449,7 @@ public sealed class T30AudioBridge : IAudioSource, IAudioSink, IDisposable
             if (_disposed) return;
             _ringbackCts = new CancellationTokenSource();
             // _ringbackCts is assigned before Start, so the lambda always reads a non-null source.
-            _ringbackThread = new System.Threading.Thread(() => RunRingbackLoop(_ringbackCts!.Token))
+            _ringbackThread = new Thread(() => RunRingbackLoop(_ringbackCts!.Token))
             {
                 IsBackground = true,
                 Name = "T30AudioBridge-Ringback",
